@@ -287,8 +287,8 @@ namespace UpdateQuinCConfig
         }
         /// <summary>
         /// The target ends up holding the shipped add elements and comments, in the shipped order,
-        /// minus the four ignored keys. Values are copied back into the shipped elements through
-        /// sourceSettingsDict before the move.
+        /// minus the four ignored keys that the target lacks. Values are copied back into the
+        /// shipped elements through sourceSettingsDict before the move.
         /// </summary>
         private void MergeAppSettings(XElement targetAppSettings, XElement sourceAppSettings, List<string> messages)
         {
@@ -314,7 +314,7 @@ namespace UpdateQuinCConfig
                 if (node is XElement element && element.Name == "add")
                 {
                     var keyValue = element.Attribute("key")?.Value;
-                    if (keyValue != null && !keysToBeIgnoredFromTrunk.Contains(keyValue))
+                    if (keyValue != null && (!keysToBeIgnoredFromTrunk.Contains(keyValue) || targetSettingsDict.ContainsKey(keyValue)))
                     {
                         // These are the comments already preceding the element in the shipped
                         // file, so AddComments finds them all present and skips them.

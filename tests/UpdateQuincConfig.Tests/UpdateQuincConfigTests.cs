@@ -92,11 +92,13 @@ namespace UpdateQuinCConfig.Tests
             string bak = Config(
                 Add("Keep", "customer") + Add("Gone", "old") + Add("ServicePackNumber", "1") +
                 Add("IsEDDM", "false") + Add("ftkplusliteinstallerurl", "customer-url") +
-                Add("CloudUploadServiceUrl", "customer-cloud") + Add("maxviewersizeinmb", "5"), "");
+                Add("CloudUploadServiceUrl", "customer-cloud") + Add("maxviewersizeinmb", "5") +
+                Add("LivePreviewCOA", "customer-preview"), "");
             string shipped = Config(
                 "    <!-- shipped comment -->\n" + Add("Keep", "shipped") + Add("New", "fresh") +
                 Add("ServicePackNumber", "2") + Add("IsEDDM", "true") + Add("ftkplusliteinstallerurl", "shipped-url") +
-                Add("CloudUploadServiceUrl", "shipped-cloud") + Add("maxviewersizeinmb", "50"), "");
+                Add("CloudUploadServiceUrl", "shipped-cloud") + Add("maxviewersizeinmb", "50") +
+                Add("LivePreviewCOA", "shipped-preview") + Add("UsePDFTronForRedaction", "true"), "");
             string dir = NewWorkDir(shipped, bak);
 
             Run(dir, "App.config");
@@ -106,7 +108,8 @@ namespace UpdateQuinCConfig.Tests
                 new[]
                 {
                     "Keep=customer", "New=fresh", "ServicePackNumber=2", "IsEDDM=true",
-                    "ftkplusliteinstallerurl=shipped-url", "CloudUploadServiceUrl=shipped-cloud", "maxviewersizeinmb=100"
+                    "ftkplusliteinstallerurl=shipped-url", "CloudUploadServiceUrl=shipped-cloud", "maxviewersizeinmb=100",
+                    "LivePreviewCOA=customer-preview"
                 },
                 appSettings.Elements("add").Select(e => e.Attribute("key").Value + "=" + e.Attribute("value").Value));
             Assert.Equal(" shipped comment ", appSettings.Nodes().OfType<XComment>().Single().Value);

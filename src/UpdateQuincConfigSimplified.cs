@@ -178,15 +178,13 @@ namespace UpdateQuinCConfig
 
                 foreach (var info in emptyLineInfos)
                 {
-                    // A null Before throws here, which makes ProcessXML log the exception and
-                    // write nothing.
-                    if ((lineCounter > 0 && line.Trim().Equals(info.Before.Trim())) ||
+                    if ((lineCounter > 0 && line.Trim().Equals(info.Before?.Trim())) ||
                         (stringReader.Peek() != -1 && stringReader.Peek().ToString().Trim().Equals(info.After.Trim())))
                     {
                         for (int i = 0; i < info.Count; i++)
                         {
                             // This logs one message per blank line that is inserted.
-                            messages.Add("Empty Line adding before " + info.Before.Trim() + " and after " + info.After.Trim());
+                            messages.Add("Empty Line adding before " + info.Before?.Trim() + " and after " + info.After.Trim());
                             updatedXml.AppendLine();
                         }
                     }

@@ -146,11 +146,15 @@ namespace UpdateQuinCConfig.Tests
                 "</configuration>"
             };
             string shipped = string.Join("\n", bakLines.Where(l => l != "")).Replace("customer", "shipped");
-            string dir = NewWorkDir(shipped, string.Join("\n", bakLines));
+            // The second .bak has no declaration and starts with a blank line, which has no line to follow.
+            foreach (string bak in new[] { string.Join("\n", bakLines), "\n" + string.Join("\n", bakLines.Skip(1)) })
+            {
+                string dir = NewWorkDir(shipped, bak);
 
-            Run(dir, "App.config");
+                Run(dir, "App.config");
 
-            Assert.Equal(bakLines, File.ReadAllLines(Path.Combine(dir, "App.config")));
+                Assert.Equal(bakLines, File.ReadAllLines(Path.Combine(dir, "App.config")));
+            }
         }
 
         [Fact]

@@ -170,6 +170,7 @@ namespace UpdateQuinCConfig
             StringBuilder updatedXml = new StringBuilder();
             string line;
             int lineCounter = 0;
+            string[] processedLines = processedXml.Split('\n');
 
             while ((line = stringReader.ReadLine()) != null)
             {
@@ -179,7 +180,7 @@ namespace UpdateQuinCConfig
                 foreach (var info in emptyLineInfos)
                 {
                     if ((lineCounter > 0 && line.Trim().Equals(info.Before?.Trim())) ||
-                        (stringReader.Peek() != -1 && stringReader.Peek().ToString().Trim().Equals(info.After.Trim())))
+                        (stringReader.Peek() != -1 && processedLines[lineCounter].Trim().Equals(info.After.Trim())))
                     {
                         for (int i = 0; i < info.Count; i++)
                         {

@@ -482,8 +482,8 @@ namespace UpdateQuinCConfig
         /// <param name="element"></param>
         private void RemoveComments(XElement element)
         {
-            var preceedingComments = element.Nodes().OfType<XComment>().ToList();
-            foreach (var comment in preceedingComments)
+            var childComments = element.Nodes().OfType<XComment>().ToList();
+            foreach (var comment in childComments)
             {
                 comment.Remove();
             }

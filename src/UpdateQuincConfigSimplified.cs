@@ -13,7 +13,7 @@ namespace UpdateQuinCConfig
         public void ProcessXML(string[] args)
         {
             // Every step appends here, and the list is written to the log even after an exception.
-            List<string> processingMessages = new List<string> {  };
+            List<string> processingMessages = new List<string>();
             processingMessages.Add("Starting UpdateQuincConfig executing in new code");
             try
             {
